@@ -37,7 +37,10 @@ namespace ModProfiles
                 _harmony.UnpatchAll(HarmonyId);
                 _harmony.PatchAll(typeof(ModProfilesMod).Assembly);
 
-                Log?.Info("ModProfiles " + Version + " loaded (" + ProfileStore.Profiles.Count + " profiles in " + ProfileStore.FilePath + ")");
+                // FilePath throws with no documents folder; Load has then made the profiles read-only.
+                string where;
+                try { where = " in " + ProfileStore.FilePath; } catch { where = ", no documents folder"; }
+                Log?.Info("ModProfiles " + Version + " loaded (" + ProfileStore.Profiles.Count + " profiles" + where + ")");
             }
             catch (Exception e)
             {
