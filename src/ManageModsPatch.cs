@@ -232,8 +232,8 @@ namespace ModProfiles
             {
                 // The count leaves out this mod's own identifier, which Wanted always ticks; for
                 // example, a profile whose Selected holds self, A and B reads "2 mods".
-                var self = current.Selected.Count(id => !IsSelf(id));
-                var head = "Current profile: " + current.Name + " (" + self + " mod" + (self == 1 ? ")" : "s)");
+                var modCount = current.Selected.Count(id => !IsSelf(id));
+                var head = "Current profile: " + current.Name + " (" + modCount + " mod" + (modCount == 1 ? ")" : "s)");
                 head += Matches(controller, current) ? Grey + ", matches the mods ticked below" + End : Amber + ", the mods ticked below differ from it" + End;
                 lines.Add(head);
 
