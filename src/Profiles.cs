@@ -20,15 +20,15 @@ internal sealed class Profile
 {
     /// <summary>The profile's name.</summary>
     [JsonProperty("name")] public string Name = "";
-    /// <summary>The display names the profile was saved with.</summary>
+    /// <summary>The identifiers of the mods the profile was saved with.</summary>
     [JsonProperty("selected")] public List<string> Selected = new();
-    /// <summary>The display names of built-in mods the profile has ticked off. Optional in the file.</summary>
+    /// <summary>The identifiers of built-in mods the profile has ticked off. Optional in the file.</summary>
     [JsonProperty("disabledBuiltins")] public List<string> DisabledBuiltins = new();
     /// <summary>When the profile was saved, as text.</summary>
     [JsonProperty("savedAt")] public string SavedAt = "";
 }
 
-/// <summary>The whole mod-profiles.json file, read shape.</summary>
+/// <summary>The whole mod-profiles.json file, as read and written.</summary>
 internal sealed class StoreFile
 {
     /// <summary>The last profile the user switched to.</summary>
